@@ -23,7 +23,7 @@ namespace EvbeZo.Tests
         internal static Dictionary<string, string> Params(string query)
         {
             return query.Split('&').Select(p => p.Split('='))
-                .ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
+                .ToDictionary(kv => kv[0], kv => System.Net.WebUtility.UrlDecode(kv[1]));
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace EvbeZo.Tests
             Uri url = core.GetConfigurationURL();
             Assert.Equal("https://h-sdk.profiling.example/fp/mobile/conf", url.GetLeftPart(UriPartial.Path));
             Assert.StartsWith("?org_id=demo1&session_id=abc&os=", url.Query);
-            Assert.Contains("&api_key=k%20y%26%3D&sdk_version=", url.Query);
+            Assert.Contains("&api_key=k+y%26%3D&sdk_version=", url.Query);
         }
 
         [Fact]

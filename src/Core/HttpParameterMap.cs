@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Text;
 
 namespace EvbeZo.Core
@@ -44,7 +45,7 @@ namespace EvbeZo.Core
                 {
                     sb.Append('&');
                 }
-                sb.Append(Uri.EscapeDataString(e.Key)).Append('=').Append(Uri.EscapeDataString(e.Value ?? ""));
+                sb.Append(WebUtility.UrlEncode(e.Key)).Append('=').Append(WebUtility.UrlEncode(e.Value ?? ""));
             }
             return sb.ToString();
         }

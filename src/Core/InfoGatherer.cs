@@ -150,12 +150,20 @@ namespace EvbeZo.Core
         }
 
         /// <summary>
-        /// The power state: whether the machine is on AC power, and its battery charge.
+        /// The power state: whether the machine is on AC power, and its battery charge. Mono has
+        /// no reading of it.
         /// </summary>
         internal static string GetDeviceState()
         {
-            PowerStatus power = SystemInformation.PowerStatus;
-            return power.PowerLineStatus + "," + power.BatteryChargeStatus + "," + power.BatteryLifePercent;
+            try
+            {
+                PowerStatus power = SystemInformation.PowerStatus;
+                return power.PowerLineStatus + "," + power.BatteryChargeStatus + "," + power.BatteryLifePercent;
+            }
+            catch (NotImplementedException)
+            {
+                return null;
+            }
         }
 
         internal static List<string> GetMacAddress()

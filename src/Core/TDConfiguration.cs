@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 
 namespace EvbeZo.Core
 {
@@ -15,9 +16,9 @@ namespace EvbeZo.Core
             foreach (string pair in (response ?? "").Split('&'))
             {
                 string[] kv = pair.Split(new[] { '=' }, 2);
-                if (kv.Length == 2 && Uri.UnescapeDataString(kv[0]) == "w")
+                if (kv.Length == 2 && WebUtility.UrlDecode(kv[0]) == "w")
                 {
-                    W = Uri.UnescapeDataString(kv[1]);
+                    W = WebUtility.UrlDecode(kv[1]);
                 }
             }
         }
