@@ -6,6 +6,11 @@ using System.Reflection;
 using System.Threading;
 using EvbeZo.Core;
 using EvbeZo.Core.Logging;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Windows.Forms;
 
 namespace EvbeZo
@@ -34,6 +39,185 @@ namespace EvbeZo
             this.ApiKey = apiKey;
             this.CallBack = callBack;
         }
+    }
+
+    /// <summary>
+    /// Profiles the device against the fingerprint server that a Config names.
+    /// </summary>
+    public class EvbeZoMobile
+    {
+        private Config config;
+        private EvbeZoMobileCore core;
+        private CancelState state;
+
+        /// <summary>
+        /// Applies the config; returns the first failing status, and DoProfile refuses to run
+        /// until a call succeeds.
+        /// </summary>
+        public THMStatusCode Init(Config config)
+        {
+            var newCore = new EvbeZoMobileCore();
+            THMStatusCode status = newCore.SetOrgID(config.OrgID);
+            if (status == THMStatusCode.THM_OK)
+            {
+                status = newCore.SetFingerprintServer(config.FPServer);
+            }
+            if (status != THMStatusCode.THM_OK)
+            {
+                return status;
+            }
+            newCore.ApiKey = config.ApiKey;
+            newCore.ProgrammaticallySetOptions = config.Options;
+            newCore.Options = config.Options & BaseConfig.THM_OPTION_VALID_DYNAMIC;
+            Assembly app = Assembly.GetEntryAssembly();
+            newCore.SetURLS(app == null ? null : app.GetName().Name);
+            newCore.Config = new TDConfiguration();
+            this.config = config;
+            core = newCore;
+            return THMStatusCode.THM_OK;
+        }
+
+        /// <summary>
+        /// Starts one profiling run in the background; its end is reported through Config.CallBack.
+        /// </summary>
+        public THMStatusCode DoProfile(string sessionID = null, List<string> customAttributes = null)
+        {
+            if (core == null)
+            {
+                return THMStatusCode.THM_Internal_Error;
+            }
+            state = new CancelState();
+            core.State = state;
+            core.SetSessionID(sessionID);
+            core.CustomAttributes = customAttributes;
+            core.ProfilingStartTime = DateTime.Now;
+            string session = core.SessionID;
+            CallBack callBack = config.CallBack;
+            new Thread(() =>
+            {
+                THMStatusCode status = Run();
+                if (callBack != null)
+                {
+                    callBack(session, status);
+                }
+            }) { IsBackground = true }.Start();
+            return THMStatusCode.THM_OK;
+        }
+
+        public void Cancel()
+        {
+            if (state != null)
+            {
+                state.Cancel();
+            }
+        }
+
+        private THMStatusCode Run()
+        {
+            int timeout = config.Timeout * 1000;
+            try
+            {
+                var headers = core.GetConfigurationHTTPHeaders("EvbeZoMobile/" + core.Version);
+                if (!core.ParseConfigFromServerResponse(Send(core.GetConfigurationURL(), headers, null, timeout)))
+                {
+                    return THMStatusCode.THM_Configuration_Error;
+                }
+                core.PrepareRiskTransaction();
+                string host = core.GetDNSIPHostName();
+                if ((core.Options & BaseConfig.THM_OPTION_DNS) != 0 && host != null)
+                {
+                    try
+                    {
+                        Dns.GetHostAddresses(host);
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                }
+                if ((core.Options & BaseConfig.THM_OPTION_TCP_FP) != 0)
+                {
+                    SendProxyCheck(timeout);
+                }
+                byte[] body = Encoding.UTF8.GetBytes(core.GetRiskBodyParameterMap().GetUrlEncodedParamString());
+                Send(core.GetRiskDataURL(), core.GetRiskDataHTTPHeaders(), body, timeout);
+                return THMStatusCode.THM_OK;
+            }
+            catch (ThreadInterruptedException)
+            {
+                return THMStatusCode.THM_Cancelled;
+            }
+            catch (WebException e)
+            {
+                return e.Status == WebExceptionStatus.ProtocolError ? THMStatusCode.THM_Internal_Error : THMStatusCode.THM_Connection_Error;
+            }
+            catch (Exception e) when (e is IOException || e is SocketException || e is AggregateException || e is AuthenticationException)
+            {
+                return THMStatusCode.THM_Connection_Error;
+            }
+            catch (Exception e)
+            {
+                logger.ConditionalFatal(e);
+                return THMStatusCode.THM_Internal_Error;
+            }
+        }
+
+        /// <summary>
+        /// A GET, or a POST of body, with the core's headers; returns the answer's body.
+        /// </summary>
+        private static byte[] Send(Uri url, Dictionary<string, string> headers, byte[] body, int timeout)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Timeout = timeout;
+            request.ReadWriteTimeout = timeout;
+            foreach (var header in headers)
+            {
+                switch (header.Key)
+                {
+                    case "User-Agent": request.UserAgent = header.Value; break;
+                    case "Referer": request.Referer = header.Value; break;
+                    case "Content-Type": request.ContentType = header.Value; break;
+                    default: request.Headers[header.Key] = header.Value; break;
+                }
+            }
+            if (body != null)
+            {
+                request.Method = "POST";
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
+            }
+            using (WebResponse response = request.GetResponse())
+            using (var answer = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(answer);
+                return answer.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Sends the proxy-check handle over TLS to the fingerprint server.
+        /// </summary>
+        private void SendProxyCheck(int timeout)
+        {
+            using (var client = new TcpClient())
+            {
+                if (!client.ConnectAsync(core.GetFingerprintServer(), 443).Wait(timeout))
+                {
+                    throw new WebException("Proxy check timed out", WebExceptionStatus.Timeout);
+                }
+                client.SendTimeout = timeout;
+                client.ReceiveTimeout = timeout;
+                using (var tls = new SslStream(client.GetStream()))
+                {
+                    tls.AuthenticateAsClient(core.GetFingerprintServer());
+                    byte[] handle = core.GetProxyCheckBody();
+                    tls.Write(handle, 0, handle.Length);
+                }
+            }
+        }
+
+        private static Logger logger = LogManager.GetCurrentClassLogger();
     }
 }
 

@@ -8,6 +8,12 @@ namespace EvbeZo.Core
         THM_OK,
         THM_Internal_Error,
         THM_InvalidOrgID,
+        /// <summary>The fingerprint server could not be reached in time.</summary>
+        THM_Connection_Error,
+        /// <summary>The fingerprint server's configuration was not usable.</summary>
+        THM_Configuration_Error,
+        /// <summary>The run was cancelled.</summary>
+        THM_Cancelled,
     }
 
     /// <summary>
