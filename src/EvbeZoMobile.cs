@@ -512,8 +512,8 @@ namespace  EvbeZo.Core{
             atr.Append("\"pr\":").Append(PrepareRiskTransactionInterval).Append(",");
             // The elapsed time is truncated to int milliseconds. For example, a start at
             // 10:00:00.000 and a call at 10:00:01.250 give "cpi":1250.
-            var crr = (int) timeOfCall.Subtract(ProfilingStartTime).TotalMilliseconds;
-            atr.Append("\"cpi\":").Append(crr.ToString()).Append(",");	
+            var currentProfilingInterval = (int) timeOfCall.Subtract(ProfilingStartTime).TotalMilliseconds;
+            atr.Append("\"cpi\":").Append(currentProfilingInterval.ToString()).Append(",");	
             if (LastProfilingInterval != 0) 
             {
                 atr.Append("\"lpi\":").Append(LastProfilingInterval.ToString()).Append(",");
